@@ -83,9 +83,13 @@ namespace XmdsCommonZone.Example
                 zone.GSZoneFlagNotifyMsg(int.Parse(args[3]));
             }
 
+            int second = 0;
             for (int i = 0; i < 2; i++)
             {
-                Report("player", zone.AddUnit(PLAYER_ID, "player" + i, 0, 1, 50 + i, 50, 0, false));
+                string name = "player" + i;
+                InstanceUnit player = zone.AddUnit(PLAYER_ID, name, 0, 1, 50 + i, 50, 0, false);
+                Report(name, player);
+                player.OnGotBuff += (InstanceUnit unit, InstanceUnit.BuffState buff) => Console.WriteLine(second + " s: " + name + " got buff " + buff.FunctionID);
             }
             for (int i = 0; i < 3; i++)
             {
@@ -96,7 +100,7 @@ namespace XmdsCommonZone.Example
                 Report("item " + FOLLOWER_ID, zone.AddItem(new ItemTemplate { ID = FOLLOWER_ID }));
             }
 
-            for (int second = 1; second <= 100; second++)
+            for (second = 1; second <= 100; second++)
             {
                 zone.Update(1000);
             }

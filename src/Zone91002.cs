@@ -120,7 +120,10 @@ namespace XmdsCommonZone.Zones
 
         private void Obj_OnGotBuff(InstanceUnit obj, InstanceUnit.BuffState buff)
         {
-
+            if (buff.FunctionID == XmdsCommonSkill.Plugin.FunctionEvent.XmdsBattleFunctionEvent_10002.EventID)
+            {
+                mFightBuff = buff;
+            }
         }
 
         void Zone91002_OnUnitDead(InstanceZone zone, InstanceUnit obj, InstanceUnit attacker)

@@ -220,5 +220,25 @@ namespace XmdsCommonZone.Tests
             Run(zone, 1);
             Assert.Equal(1, Buffs(first, FIGHT) + Buffs(second, FIGHT));
         }
+
+        [Fact]
+        public void Zone91002_KeepsOneFightBuffAndPassesItOnWhenItEnds()
+        {
+            XmdsServerScene zone = Create(91002, null);
+            InstanceUnit first = Add(zone, Program.PLAYER_ID);
+            InstanceUnit second = Add(zone, Program.PLAYER_ID);
+            Run(zone, 60);
+            InstanceUnit holder = Buffs(first, FIGHT) == 1 ? first : second;
+            InstanceUnit other = holder == first ? second : first;
+            for (int i = 0; i < 19; i++)
+            {
+                Run(zone, 1);
+                Assert.Equal(1, Buffs(holder, FIGHT));
+                Assert.Equal(0, Buffs(other, FIGHT));
+            }
+            Run(zone, 1);
+            Assert.Equal(0, Buffs(holder, FIGHT));
+            Assert.Equal(1, Buffs(other, FIGHT));
+        }
     }
 }
