@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using CommonAI.Data;
 using CommonAI.Zone;
@@ -60,12 +61,12 @@ namespace XmdsCommonZone.Tests
 
         static int Buffs(InstanceUnit unit, int functionID)
         {
-            return ((List<InstanceUnit.BuffState>)unit.Buffs).FindAll(buff => buff.FunctionID == functionID).Count;
+            return unit.Buffs.Count(buff => buff.FunctionID == functionID);
         }
 
         static List<InstanceUnit> LivingMonsters(InstanceZone zone)
         {
-            return ((List<InstanceUnit>)zone.Units).FindAll(unit => unit.IsMonster && !unit.IsDead());
+            return zone.Units.Where(unit => unit.IsMonster && !unit.IsDead()).ToList();
         }
 
         [Fact]
