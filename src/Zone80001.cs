@@ -253,6 +253,10 @@ namespace XmdsCommonZone.Zones
 			if (probability == 0)
 				return;
 
+			// With every usable flag taken there is no point to spawn at, so nothing spawns this time.
+			if (freePointList.Count == 0)
+				return;
+
 			int tag = RandomN.Next(0, freePointList.Count);
 			InstanceFlag point = freePointList[tag];
 			InstanceUnit monster = AddUnit(probability, null, 1, 0, point.X, point.Y, (float)RandomN.NextDouble() * 6.28f, false);

@@ -168,6 +168,11 @@ namespace XmdsCommonZone.Tests
             AssertFilledAtFirstFlags(zone);
             Run(zone, 60);
             AssertFilledAtFirstFlags(zone);
+
+            // Three monsters wanted but two usable flags: the scene fills what it can.
+            ZoneIntervalRebirthMonster crowded = (ZoneIntervalRebirthMonster)Create(80001, null, 1, 2, 4);
+            crowded.InitSceneDataFromGameServer(new int[] { 0, 24 * 3600000 }, new int[] { Program.MONSTER_ID, 5 }, 0, 3);
+            AssertFilledAtFirstFlags(crowded);
         }
 
         [Fact]
