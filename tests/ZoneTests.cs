@@ -146,10 +146,10 @@ namespace XmdsCommonZone.Tests
         }
 
         // bz03 is missing, so bz04 is never used; monster 1220102 has no weight.
-        ZoneIntervalRebirthMonster CreateRebirthZone(int openMS, int intervalMS)
+        ZoneIntervalRebirthMonster CreateRebirthZone(int openMS, int intervalMS, int maxMonsterNum = 2)
         {
             ZoneIntervalRebirthMonster zone = (ZoneIntervalRebirthMonster)Create(80001, null, 1, 2, 4);
-            zone.InitSceneDataFromGameServer(new int[] { openMS, 24 * 3600000 }, new int[] { OTHER_MONSTER_ID, 0, Program.MONSTER_ID, 5 }, intervalMS, 2);
+            zone.InitSceneDataFromGameServer(new int[] { openMS, 24 * 3600000 }, new int[] { OTHER_MONSTER_ID, 0, Program.MONSTER_ID, 5 }, intervalMS, maxMonsterNum);
             return zone;
         }
 
@@ -170,9 +170,7 @@ namespace XmdsCommonZone.Tests
             AssertFilledAtFirstFlags(zone);
 
             // Three monsters wanted but two usable flags: the scene fills what it can.
-            ZoneIntervalRebirthMonster crowded = (ZoneIntervalRebirthMonster)Create(80001, null, 1, 2, 4);
-            crowded.InitSceneDataFromGameServer(new int[] { 0, 24 * 3600000 }, new int[] { Program.MONSTER_ID, 5 }, 0, 3);
-            AssertFilledAtFirstFlags(crowded);
+            AssertFilledAtFirstFlags(CreateRebirthZone(0, 0, 3));
         }
 
         [Fact]
