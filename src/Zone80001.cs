@@ -239,33 +239,33 @@ namespace XmdsCommonZone.Zones
 				return;
 			// The roll is 0 to 9999 and is matched against the cumulative bounds. The first bound
 			// at or above the roll picks the id paired with it.
-			int wwww = RandomN.Next(0, 10000);
-			int probability = 0;
+			int roll = RandomN.Next(0, 10000);
+			int monsterId = 0;
 			for (int i = 1; i < monsterIdProbabilityList.Length; i += 2)
 			{
-				if (wwww <= monsterIdProbabilityList[i])
+				if (roll <= monsterIdProbabilityList[i])
 				{
-					probability = monsterIdProbabilityList[i - 1];
+					monsterId = monsterIdProbabilityList[i - 1];
 					break;
 				}
 			}
 			// An id of 0 means no entry was chosen, and nothing spawns this time.
-			if (probability == 0)
+			if (monsterId == 0)
 				return;
 
 			// With every usable flag taken there is no point to spawn at, so nothing spawns this time.
 			if (freePointList.Count == 0)
 				return;
 
-			int tag = RandomN.Next(0, freePointList.Count);
-			InstanceFlag point = freePointList[tag];
-			InstanceUnit monster = AddUnit(probability, null, 1, 0, point.X, point.Y, (float)RandomN.NextDouble() * 6.28f, false);
+			int pointIndex = RandomN.Next(0, freePointList.Count);
+			InstanceFlag point = freePointList[pointIndex];
+			InstanceUnit monster = AddUnit(monsterId, null, 1, 0, point.X, point.Y, (float)RandomN.NextDouble() * 6.28f, false);
 			if (monster != null)
 			{
 				monsterList.Add(monster);
 				// The point only moves to the used list after AddUnit succeeds, so a failed spawn
 				// leaves it free.
-				freePointList.RemoveAt(tag);
+				freePointList.RemoveAt(pointIndex);
 				usingPointList.Add(point);
 				Log.Error("ZoneIntervalRebirthMonster createMonster count=" + monsterList.Count);
 			}
