@@ -116,19 +116,19 @@ namespace XmdsCommonZone.Zones
 				free[j] = true;
 			for (int i = 0; i < length; i += 2)
 			{
-				int k = 0;  // 下一个小值的offset
-				int vv = int.MaxValue;  // 下一个小值
+				int minOffset = 0;  // 下一个小值的offset
+				int minValue = int.MaxValue;  // 下一个小值
 				for (int j = 1; j < length; j += 2)
 				{
-					if (free[j / 2] && list[j] < vv)
+					if (free[j / 2] && list[j] < minValue)
 					{
-						k = j;
-						vv = list[j];
+						minOffset = j;
+						minValue = list[j];
 					}
 				}
-				free[k / 2] = false;
-				result[i] = list[k - 1];
-				result[i + 1] = vv;
+				free[minOffset / 2] = false;
+				result[i] = list[minOffset - 1];
+				result[i + 1] = minValue;
 			}
 			return result;
 		}
